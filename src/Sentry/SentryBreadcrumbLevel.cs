@@ -1,0 +1,12 @@
+namespace TorneTor.Sentry
+{
+    /// <summary>
+    /// Severity levels attached to breadcrumbs.
+    /// </summary>
+    public enum SentryBreadcrumbLevel
+    {
+        INFO,
+        WARNING,
+        ERROR
+    }
+}

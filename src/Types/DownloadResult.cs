@@ -1,0 +1,8 @@
+namespace TorneTor.Types
+{
+    class DownloadResult
+    {
+        public bool downloaded;
+        public string checksum { get; set; }
+    }
+}
