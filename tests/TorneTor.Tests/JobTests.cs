@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Threading;
+using TorneTor.Helpers;
+using TorneTor.Sentry;
+using TorneTor.Types;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TorneTor.Tests
+{
+    // Needs the stand-ins from stubs/start.sh running; see README.
+    public class JobTests
+    {
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/run"));
+
+        class Run
+        {
+            public List<ExecutePhase> Phases = new List<ExecutePhase>();
+            public List<Tuple<ExecutePhase, string>> Errors = new List<Tuple<ExecutePhase, string>>();
+            public int Progress;
+        }
+
+        static Run Start(Executer executer, Action<Executer, ExecutePhase> onPhase = null)
+        {
+            var run = new Run();
+            executer.OnPhaseUpdate += phase => { run.Phases.Add(phase); onPhase?.Invoke(executer, phase); };
+            executer.OnError += (phase, err) => run.Errors.Add(Tuple.Create(phase, err.Message));
+            executer.OnDownloadProgress += p => run.Progress = p;
+            executer.Start().GetAwaiter().GetResult();
+            return run;
+        }
+
+        static void Set(object target, string field, object value)
+        {
+            target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+        }
+
+        [Fact]
+        public void CommandLineReadsFlagsAndParamsWithDashesOnly()
+        {
+            var parser = new CommandLineArgsParser(new[] { "--NoUI", "--NoConsole", "--k=v", "NoSpace", "--key=" });
+            Assert.True(parser.DoesFlagExist("NoUI"));
+            Assert.True(parser.DoesFlagExist("NoConsole"));
+            Assert.Equal("v", parser.GetParamValue("k"));
+            Assert.False(parser.DoesFlagExist("NoSpace"));
+            Assert.True(parser.DoesFlagExist("key="));
+            Assert.Equal("", parser.GetParamValue("missing"));
+        }
+
+        [Fact]
+        public void EmbeddedSettingsLoadAndEachMissingOneStopsPrepare()
+        {
+            SettingsJSON settings = new AppSettings().getCurrentSettings();
+            Assert.Equal("http://127.0.0.1:8731", settings.ApiBaseUrl);
+            var cases = new Dictionary<string, SettingsJSON>
+            {
+                { "Settings does not exist", null },
+                { "ActivationToken is missing from settings", new SettingsJSON { ApiBaseUrl = settings.ApiBaseUrl } },
+                { "ApiBaseUrl is missing from settings", new SettingsJSON { ActivationToken = "t" } },
+            };
+            foreach (var c in cases)
+            {
+                var executer = new Executer(ExecutionMode.Console);
+                Set(executer, "settings", c.Value);
+                var run = Start(executer);
+                Assert.Equal(Tuple.Create(ExecutePhase.Prepare, c.Key), run.Errors.Single());
+                Assert.Empty(run.Phases);
+            }
+        }
+
+        [Fact]
+        public void PipelineDownloadsInstallsAndReportsRefusedActivation()
+        {
+            var executer = new Executer(ExecutionMode.Console);
+            var run = Start(executer);
+
+            Assert.Equal(new[] { ExecutePhase.Prepare, ExecutePhase.DownloadStart, ExecutePhase.Downloading, ExecutePhase.DownloadEnd,
+                ExecutePhase.Verifying, ExecutePhase.Installing, ExecutePhase.Activating }, run.Phases.ToArray());
+            Assert.Equal(100, run.Progress);
+            byte[] served = File.ReadAllBytes(Path.Combine(Stubs, "SolsaVikInstaller.exe"));
+            Assert.Equal(served, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "CAP", "SolsaVikInstaller.exe")));
+            Assert.True(File.Exists("cs/SolsaVikActiveProtect-win32-x64/SolsaVikActiveProtect.exe"));
+            // The token reaches csdaemon whole, and its stderr becomes the error.
+            Assert.Contains(Tuple.Create(ExecutePhase.Activating, "Activation refused for token [PLACEHOLDER-TOKEN]: the licence server stand-in accepts no token\n"), run.Errors);
+            Assert.Equal(Tuple.Create(ExecutePhase.Installing, "Unable to install app"), run.Errors.Last());
+        }
+
+        [Fact]
+        public void DownloadErrorsAreReportedByPhase()
+        {
+            var badStatus = new Executer(ExecutionMode.Console);
+            Set(badStatus, "api", new DownloadApi(new SettingsJSON { ApiBaseUrl = "http://127.0.0.1:8731/none" }));
+            Assert.Equal(Tuple.Create(ExecutePhase.Prepare, "Unexpected response code"), Start(badStatus).Errors.Single());
+
+            var mismatch = Start(new Executer(ExecutionMode.Console), (e, phase) =>
+            {
+                if (phase == ExecutePhase.DownloadEnd) e.versionInfo.Checksum = new string('0', 64);
+            });
+            Assert.Equal(Tuple.Create(ExecutePhase.Verifying, "Checksum does not match"), mismatch.Errors.Single());
+
+            var stopped = Start(new Executer(ExecutionMode.Console), (e, phase) =>
+            {
+                if (phase == ExecutePhase.Downloading) e.Stop();
+            });
+            Assert.Equal(Tuple.Create(ExecutePhase.Downloading, "Downloading was canceled"), stopped.Errors.Single());
+        }
+
+        [Fact]
+        public void SentryDeliversMessageExceptionAndLoggerBreadcrumbs()
+        {
+            string events = Path.Combine(Stubs, "events.jsonl");
+            int before = File.ReadAllLines(events).Length;
+            Logger.Log("breadcrumb before report");
+            new SentryClient().CaptureSync("Unable to run phase", new InvalidOperationException("broken phase"));
+
+            string sent = File.ReadAllLines(events).Skip(before).Single();
+            Assert.Contains("\"message\": \"Unable to run phase\"", sent);
+            Assert.Contains("\"type\": \"InvalidOperationException\", \"value\": \"broken phase\"", sent);
+            Assert.Contains("LOG: breadcrumb before report", sent);
+        }
+
+        [Fact]
+        public void LoggerWritesToTempLog()
+        {
+            string line = "log line " + Guid.NewGuid();
+            Logger.Log(line);
+            Assert.Contains("LOG: " + line, File.ReadAllText(Path.Combine(Path.GetTempPath(), "TorneTor.log")));
+        }
+    }
+}
