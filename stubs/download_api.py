@@ -1,5 +1,6 @@
 # Stand-in for the vendor's download API (outside server): serves version info for one installer
-# file and the file itself, with its SHA-256 computed when served.
+# file and the file itself, with its SHA-256 computed when served. It also answers requests sent
+# to it as an HTTP proxy for another host, so the installer's proxy routes can be tried.
 # Usage: python3 download_api.py <ApiBaseUrl> <installer file>
 import hashlib, json, os, sys
 from http.server import ThreadingHTTPServer, BaseHTTPRequestHandler
@@ -15,11 +16,12 @@ class Handler(BaseHTTPRequestHandler):
         with open(installer, "rb") as f:
             data = f.read()
         checksum = hashlib.sha256(data).hexdigest()
-        if self.path == "/api/v1/updater/download/full-installer/windows":
+        path = urlparse(self.path).path  # a proxied request names the whole URL
+        if path == "/api/v1/updater/download/full-installer/windows":
             body = json.dumps({"Version": "1.0.%d" % len(data), "Download": sys.argv[1] + file_path,
                                "Checksum": checksum}).encode()
             self.answer(body, "application/json", {})
-        elif self.path == file_path:
+        elif path == file_path:
             self.answer(data, "application/octet-stream", {"x-amz-meta-checksum": checksum})
         else:
             self.send_error(404)

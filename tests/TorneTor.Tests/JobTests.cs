@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
 using TorneTor.Helpers;
+using TorneTor.http;
 using TorneTor.Sentry;
 using TorneTor.Types;
 using Xunit;
@@ -74,9 +75,19 @@ namespace TorneTor.Tests
             }
         }
 
+        // Under Mono ProgramFilesX86 is "", and Mono looks for a relative FileName inside the
+        // WorkingDirectory; on Windows the daemon path is absolute, so the test makes it so.
+        static void DaemonInCurrentDirectory()
+        {
+            var flags = BindingFlags.NonPublic | BindingFlags.Static;
+            typeof(Activation).GetField("InstallDir", flags).SetValue(null, Path.GetFullPath("cs"));
+            typeof(Activation).GetField("DaemonBin", flags).SetValue(null, Path.GetFullPath("cs/csdaemon.exe"));
+        }
+
         [Fact]
         public void PipelineDownloadsInstallsAndReportsRefusedActivation()
         {
+            DaemonInCurrentDirectory();
             var executer = new Executer(ExecutionMode.Console);
             var run = Start(executer);
 
@@ -109,6 +120,38 @@ namespace TorneTor.Tests
                 if (phase == ExecutePhase.Downloading) e.Stop();
             });
             Assert.Equal(Tuple.Create(ExecutePhase.Downloading, "Downloading was canceled"), stopped.Errors.Single());
+        }
+
+        [Fact]
+        public void HttpGoesThroughProxyRoutesAndEndsAfterRetryRounds()
+        {
+            const string endpoint = "/api/v1/updater/download/full-installer/windows";
+            Environment.SetEnvironmentVariable("http_proxy", "127.0.0.1:8731");
+            try
+            {
+                // The direct route cannot resolve the host; the proxy route reaches the stand-in.
+                var proxied = new CustomHttpClient("http://tornetor.invalid").Get(endpoint).GetAwaiter().GetResult();
+                Assert.Contains("\"Checksum\"", proxied.Content.ReadAsStringAsync().Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("http_proxy", null);
+            }
+
+            var failed = Assert.ThrowsAny<Exception>(() => new CustomHttpClient("http://tornetor.invalid").Get(endpoint).GetAwaiter().GetResult());
+            Assert.Equal("All request strategies failed.", failed.Message);
+        }
+
+        [Fact]
+        public void ActivationQuotesTokenAndReportsStderr()
+        {
+            DaemonInCurrentDirectory();
+            Directory.CreateDirectory("cs");
+            File.Copy(Path.Combine(Stubs, "csdaemon.exe"), "cs/csdaemon.exe", true);
+
+            (bool active, Exception err) = new Activation().Start("a \"quoted\" token\\").Result;
+            Assert.False(active);
+            Assert.Equal("Activation refused for token [a \"quoted\" token\\]: the licence server stand-in accepts no token\n", err.Message);
         }
 
         [Fact]
