@@ -49,8 +49,7 @@ namespace TorneTor
                 var executer = new Executer(ExecutionMode.Console);
                 executer.OnError += (ExecutePhase currentPhase, Exception error) =>
                 {
-                    // Any phase error is reported and ends the process. When the console is
-                    // attached, CloseCLI exits with code 0 before the exit with code 1 is reached.
+                    // Any phase error is reported and ends the process with code 1.
                     sentry.CaptureSync("Unable to run phase", error);
                     Logger.Error(
                       "Phase Execute error: " + currentPhase.ToString().ToUpperInvariant(),
@@ -101,10 +100,10 @@ namespace TorneTor
         private static void CloseCLI(ConsoleManager consoleMgr)
         {
             // Gives the user two seconds to read the output before the console is detached and the
-            // process exits with code 0.
+            // process exits with code 1.
             System.Threading.Thread.Sleep(2000);
             consoleMgr.Detatch();
-            Environment.Exit(0);
+            Environment.Exit(1);
         }
     }
 }
