@@ -35,33 +35,34 @@ namespace TorneTor
 
         private bool TryActivation(string activationToken)
         {
-            Process process = new Process();
-
-            process.StartInfo.FileName = DaemonBin;
-            process.StartInfo.WorkingDirectory = Path.GetDirectoryName(DaemonBin);
-            process.StartInfo.Arguments = "--activate " + QuoteArgument(activationToken);
-            process.EnableRaisingEvents = true;
-            process.StartInfo.UseShellExecute = false;
-            process.StartInfo.RedirectStandardError = true;
-            process.StartInfo.RedirectStandardOutput = true;
-            // Both streams are read only after the process exits.
-            process.Start();
-            process.WaitForExit();
-
-            string errString = process.StandardError.ReadToEnd();
-            string outputString = process.StandardOutput.ReadToEnd();
-
-            // Any stderr text counts as a failure, even when the output also reports success.
-            if (!string.IsNullOrWhiteSpace(errString))
+            using (Process process = new Process())
             {
-                throw new Exception(errString);
+                process.StartInfo.FileName = DaemonBin;
+                process.StartInfo.WorkingDirectory = Path.GetDirectoryName(DaemonBin);
+                process.StartInfo.Arguments = "--activate " + QuoteArgument(activationToken);
+                process.EnableRaisingEvents = true;
+                process.StartInfo.UseShellExecute = false;
+                process.StartInfo.RedirectStandardError = true;
+                process.StartInfo.RedirectStandardOutput = true;
+                // Both streams are read while the process runs, so a full pipe cannot block it.
+                process.Start();
+                var errReader = process.StandardError.ReadToEndAsync();
+                string outputString = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                string errString = errReader.Result;
+
+                // Any stderr text counts as a failure, even when the output also reports success.
+                if (!string.IsNullOrWhiteSpace(errString))
+                {
+                    throw new Exception(errString);
+                }
+
+                // Success depends on this exact phrase appearing in stdout.
+                if (!(outputString.Contains("Activation successful")))
+                    return false;
+
+                return true;
             }
-
-            // Success depends on this exact phrase appearing in stdout.
-            if (!(outputString.Contains("Activation successful")))
-                return false;
-
-            return true;
         }
 
         /// <summary>

@@ -36,10 +36,11 @@ namespace TorneTor
                 driver.StartInfo.RedirectStandardOutput = true;
 
                 driver.Start();
-                driver.WaitForExit();
-
-                String err = driver.StandardError.ReadToEnd();
+                // Both pipes are drained while the daemon runs, so a full pipe cannot block it.
+                var errReader = driver.StandardError.ReadToEndAsync();
                 String output = driver.StandardOutput.ReadToEnd();
+                driver.WaitForExit();
+                String err = errReader.Result;
 
                 if (!string.IsNullOrWhiteSpace(err))
                 {

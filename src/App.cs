@@ -15,7 +15,7 @@ namespace TorneTor
             string systemUser = Environment.UserName;
 
             // Set sentry user so we can track custom errors
-            sentryClient.SetUser(settings.ActivationToken, systemUser);
+            sentryClient.SetUser(settings?.ActivationToken, systemUser);
         }
     }
 }

@@ -14,13 +14,13 @@ namespace TorneTor
 
         protected override void OnStartup(StartupEventArgs e)
         {
-            // Settings can be null here, and then reading ActivationToken throws during startup.
+            // Settings can be null here; the pipeline reports that, so the token is then left out.
             SettingsJSON settings = new AppSettings().getCurrentSettings();
             string username = Environment.UserName;
 
             // Tags Sentry reports with the activation token and the Windows user name.
             sentryClient.SetUser(
-              settings.ActivationToken,
+              settings?.ActivationToken,
               username
             );
         }

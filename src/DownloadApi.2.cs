@@ -63,13 +63,13 @@ namespace TorneTor
         public event DownloadProgressEventHandler DownloadProgress;
 
         /// <summary>
-        /// Expects a non-null settings object. A null ApiBaseUrl yields the relative base
-        /// "/api/v1".
+        /// Null settings or a null ApiBaseUrl yield the relative base "/api/v1"; Executer reports
+        /// them when it starts.
         /// </summary>
         public DownloadApi(SettingsJSON settings)
         {
             // api v1 endpoint
-            string baseUrl = settings.ApiBaseUrl + "/api/v1";
+            string baseUrl = settings?.ApiBaseUrl + "/api/v1";
             httpClient = new CustomHttpClient(baseUrl);
             // A failure to create the folder is only logged. The download later fails when it
             // opens the file.

@@ -28,7 +28,7 @@ namespace TorneTor
 
         public DownloadApi(SettingsJSON settings)
         {
-            string apiBaseUrlV1 = settings.ApiBaseUrl + "/api/v1";
+            string apiBaseUrlV1 = settings?.ApiBaseUrl + "/api/v1";
 
             httpClient = new CustomHttpClient(apiBaseUrlV1);
             downloadClient = new DownloadClient();
@@ -97,17 +97,27 @@ namespace TorneTor
             System.Threading.SynchronizationContext syncContext = System.Threading.SynchronizationContext.Current;
             string downloadedInstallerPath = GetDownloadedInstaller();
 
-            downloadClient.OnProgressChange += (progressPercentage) =>
+            // Added for this download only and removed when it ends, so a restart does not pile
+            // handlers up.
+            DownloadClient.ProgressChangeHandler progressHandler = (progressPercentage) =>
             {
                 if (syncContext != null)
                 {
                     syncContext.Post(new System.Threading.SendOrPostCallback((object arg) => this.DownloadProgress(progressPercentage)), null);
                 }
             };
+            downloadClient.OnProgressChange += progressHandler;
 
             System.Threading.Tasks.Task downloadTask = downloadClient.Download(downloadURL, downloadedInstallerPath, cancelToken);
 
-            await downloadTask;
+            try
+            {
+                await downloadTask;
+            }
+            finally
+            {
+                downloadClient.OnProgressChange -= progressHandler;
+            }
         }
     }
 }

@@ -47,8 +47,8 @@ namespace TorneTor
 
             api.DownloadProgress += (DownloadProgressEventArgs e) =>
             {
-                // Calculate progress from bytes
-                int progress = Convert.ToInt32((double)e.BytesReceived / e.TotalBytes * 100);
+                // Calculate progress from bytes; an unknown total (-1) gives 0
+                int progress = e.TotalBytes > 0 ? Convert.ToInt32((double)e.BytesReceived / e.TotalBytes * 100) : 0;
                 OnDownloadProgress?.Invoke(progress);
 
                 // Reports the Downloading phase once, on the first progress event. Start resets
@@ -91,8 +91,8 @@ namespace TorneTor
         }
 
         /// <summary>
-        /// Cancels only a download in progress. The source is disposed after a successful download,
-        /// and that case is skipped.
+        /// Cancels only a download in progress. The source is disposed once the download ends, and
+        /// that case is skipped.
         /// </summary>
         public void Stop()
         {
@@ -161,10 +161,9 @@ namespace TorneTor
 
             if (verified)
             {
-                // Activation is attempted right after the install step, before either result is
-                // checked.
+                // Activation is attempted only after the install step succeeded.
                 bool wasInstalled = await BeginInstall();
-                bool wasActivated = await BeginActivation();
+                bool wasActivated = wasInstalled && await BeginActivation();
 
                 // The install error is reported before the activation error. The first OnError
                 // usually ends the process in console mode.
@@ -214,9 +213,9 @@ namespace TorneTor
 
             var downloadResponse = await api.DownloadInstaller(downloadURL, installerCancellationToken);
             Logger.Debug(downloadResponse);
+            cancellationTokenSource.Dispose();
             if (downloadResponse.Success)
             {
-                cancellationTokenSource.Dispose();
                 // On success, complete this phase
                 OnPhaseUpdate.Invoke(ExecutePhase.DownloadEnd);
                 Logger.Log("Downloaded " + appName + ". Processding to install");
@@ -327,7 +326,7 @@ namespace TorneTor
             var activator = new Activation();
 
             Logger.Log("Attemping to activate with ActivationToken");
-            (_, Exception activateError) = await activator.Start(activationToken);
+            (bool activated, Exception activateError) = await activator.Start(activationToken);
 
             if (activateError != null)
             {
@@ -336,7 +335,8 @@ namespace TorneTor
                 return false;
             }
 
-            return true;
+            // A clean exit without the success text is not an activation either.
+            return activated;
         }
 
         private async Task Cleanup()

@@ -138,7 +138,7 @@ namespace TorneTor
             if (installerIsValid)
             {
                 bool wasInstalled = await this.BeginInstall();
-                bool wasActivated = await this.BeginActivation();
+                bool wasActivated = wasInstalled && await this.BeginActivation();
 
                 if (!wasInstalled)
                 {
@@ -184,8 +184,6 @@ namespace TorneTor
                 await api.DownloadInstaller(downloadURL, installerCancellationToken);
                 Logger.Debug("Succesfully downloaded installer");
 
-                cancellationTokenSource.Dispose();
-
                 this.OnPhaseUpdate(ExecutePhase.DownloadEnd);
                 Logger.Log("Downloaded " + appName + ". Processding to install");
 
@@ -195,6 +193,10 @@ namespace TorneTor
             {
                 this.OnError(ExecutePhase.Downloading, err);
                 return false;
+            }
+            finally
+            {
+                cancellationTokenSource.Dispose();
             }
         }
 
@@ -276,6 +278,11 @@ namespace TorneTor
             {
                 Logger.Error("Unable to activate app", activationError);
                 this.OnError(ExecutePhase.Activating, activationError);
+                return false;
+            }
+
+            if (!activationResult.Item1)
+            {
                 return false;
             }
 

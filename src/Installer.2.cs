@@ -23,7 +23,7 @@ namespace TorneTor
             {
                 string installCommand = silent ? "/S" : "";
                 // Start the installer
-                Process.Start(CAPBinaryPath, installCommand);
+                Process.Start(CAPBinaryPath, installCommand)?.Dispose();
 
                 // Check if installed using the necessary apps
                 (bool isInstalled, Exception installError) = await WaitForElectronApp();
@@ -79,7 +79,10 @@ namespace TorneTor
             // First wait until installed
             while (attempt <= 30)
             {
-                if (ServiceController.GetServices().Any(service => service.ServiceName == DaemonService))
+                ServiceController[] services = ServiceController.GetServices();
+                bool found = services.Any(service => service.ServiceName == DaemonService);
+                foreach (ServiceController listed in services) listed.Dispose();
+                if (found)
                 {
                     // If service is found, break the loop
                     Logger.Log($"Daemon has been installed after {attempt} seconds");
@@ -104,13 +107,14 @@ namespace TorneTor
             {
                 // A new controller on each try reads the current status, since Status is cached
                 // per instance.
-                ServiceController controller = new ServiceController(DaemonService);
-
-                if (controller.Status == ServiceControllerStatus.Running)
+                using (ServiceController controller = new ServiceController(DaemonService))
                 {
-                    Logger.Log($"Daemon has started after {attempt} seconds");
-                    return (true, null);
+                    if (controller.Status == ServiceControllerStatus.Running)
+                    {
+                        Logger.Log($"Daemon has started after {attempt} seconds");
+                        return (true, null);
 
+                    }
                 }
 
                 // Wait for the interval before the next attempt

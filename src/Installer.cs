@@ -16,6 +16,7 @@ namespace TorneTor
             {
                 string silentFlag = silent ? "/S" : "";
                 Process installProcess = Process.Start(CAPBinaryPath, silentFlag);
+                installProcess?.Dispose();
 
                 Tuple<bool, Exception> afterInstallResult = await this.WaitForDaemonService();
                 bool installSuccessResult = afterInstallResult.Item1;
@@ -44,7 +45,10 @@ namespace TorneTor
             int attempt = 1;
             while (attempt <= 30)
             {
-                if (ServiceController.GetServices().Any(service => service.ServiceName == DaemonService))
+                ServiceController[] services = ServiceController.GetServices();
+                bool found = services.Any(service => service.ServiceName == DaemonService);
+                foreach (ServiceController listed in services) listed.Dispose();
+                if (found)
                 {
                     Logger.Log($"Daemon has been installed after {attempt} seconds");
                     isInstalled = true;
@@ -65,11 +69,13 @@ namespace TorneTor
             attempt = 1;
             while (attempt <= 30)
             {
-                ServiceController service = new ServiceController(DaemonService);
-                if (service.Status == ServiceControllerStatus.Running)
+                using (ServiceController service = new ServiceController(DaemonService))
                 {
-                    Logger.Log($"Daemon has started after {attempt} seconds");
-                    return new Tuple<bool, Exception>(true, null);
+                    if (service.Status == ServiceControllerStatus.Running)
+                    {
+                        Logger.Log($"Daemon has started after {attempt} seconds");
+                        return new Tuple<bool, Exception>(true, null);
+                    }
                 }
 
                 await System.Threading.Tasks.Task.Delay(1000); // Wait for 1 second before checking again

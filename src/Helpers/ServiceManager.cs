@@ -15,8 +15,7 @@ namespace TorneTor.Helpers
         private TimeSpan serviceCheckInterval = TimeSpan.FromSeconds(1);
         private int intervalCheckCount;
         /// <summary>
-        /// The count is a field and never reset, so later calls on the same instance get fewer
-        /// checks.
+        /// The count is a field, reset by each wait.
         /// </summary>
         private int maxIntervalCheckCount = 10;
 
@@ -25,6 +24,7 @@ namespace TorneTor.Helpers
             // A new wait cancels any earlier wait on this instance.
             cts?.Cancel();
             cts = new CancellationTokenSource();
+            intervalCheckCount = 0;
             return await CheckServices(serviceName, cts.Token);
         }
 
@@ -36,16 +36,23 @@ namespace TorneTor.Helpers
                 {
                     intervalCheckCount++;
                     var services = ServiceController.GetServices();
-                    // Service names are matched case-insensitively.
-                    var targetService = services.FirstOrDefault(s => s.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase));
-
-                    if (targetService != null)
+                    try
                     {
-                        Logger.Log($"Current service state of \"{serviceName}\": {targetService.Status}");
-                        if (targetService.Status == ServiceControllerStatus.Running)
+                        // Service names are matched case-insensitively.
+                        var targetService = services.FirstOrDefault(s => s.ServiceName.Equals(serviceName, StringComparison.OrdinalIgnoreCase));
+
+                        if (targetService != null)
                         {
-                            return true;
+                            Logger.Log($"Current service state of \"{serviceName}\": {targetService.Status}");
+                            if (targetService.Status == ServiceControllerStatus.Running)
+                            {
+                                return true;
+                            }
                         }
+                    }
+                    finally
+                    {
+                        foreach (var service in services) service.Dispose();
                     }
 
                     // Cancelling the token while delayed throws TaskCanceledException rather than
@@ -56,7 +63,8 @@ namespace TorneTor.Helpers
                     // giving up.
                     if (intervalCheckCount > maxIntervalCheckCount)
                     {
-                        cts.Cancel();
+                        // Only this wait's own source; a newer wait may have replaced the field.
+                        if (cts.Token == token) cts.Cancel();
                         return false;
                     }
 

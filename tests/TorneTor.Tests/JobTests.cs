@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading;
+using System.Threading.Tasks;
 using TorneTor.Helpers;
 using TorneTor.http;
 using TorneTor.Sentry;
@@ -85,20 +87,20 @@ namespace TorneTor.Tests
         }
 
         [Fact]
-        public void PipelineDownloadsInstallsAndReportsRefusedActivation()
+        public void PipelineDownloadsInstallsAndSkipsActivationAfterFailedInstall()
         {
             DaemonInCurrentDirectory();
             var executer = new Executer(ExecutionMode.Console);
             var run = Start(executer);
 
+            // Under Mono the service wait fails, so the install step fails and no activation runs.
             Assert.Equal(new[] { ExecutePhase.Prepare, ExecutePhase.DownloadStart, ExecutePhase.Downloading, ExecutePhase.DownloadEnd,
-                ExecutePhase.Verifying, ExecutePhase.Installing, ExecutePhase.Activating }, run.Phases.ToArray());
+                ExecutePhase.Verifying, ExecutePhase.Installing }, run.Phases.ToArray());
             Assert.Equal(100, run.Progress);
             byte[] served = File.ReadAllBytes(Path.Combine(Stubs, "SolsaVikInstaller.exe"));
             Assert.Equal(served, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "CAP", "SolsaVikInstaller.exe")));
             Assert.True(File.Exists("cs/SolsaVikActiveProtect-win32-x64/SolsaVikActiveProtect.exe"));
-            // The token reaches csdaemon whole, and its stderr becomes the error.
-            Assert.Contains(Tuple.Create(ExecutePhase.Activating, "Activation refused for token [PLACEHOLDER-TOKEN]: the licence server stand-in accepts no token\n"), run.Errors);
+            Assert.Equal(new[] { ExecutePhase.Installing, ExecutePhase.Installing }, run.Errors.Select(e => e.Item1).ToArray());
             Assert.Equal(Tuple.Create(ExecutePhase.Installing, "Unable to install app"), run.Errors.Last());
         }
 
@@ -115,11 +117,15 @@ namespace TorneTor.Tests
             });
             Assert.Equal(Tuple.Create(ExecutePhase.Verifying, "Checksum does not match"), mismatch.Errors.Single());
 
-            var stopped = Start(new Executer(ExecutionMode.Console), (e, phase) =>
+            var stoppedExecuter = new Executer(ExecutionMode.Console);
+            var stopped = Start(stoppedExecuter, (e, phase) =>
             {
                 if (phase == ExecutePhase.Downloading) e.Stop();
             });
             Assert.Equal(Tuple.Create(ExecutePhase.Downloading, "Downloading was canceled"), stopped.Errors.Single());
+            // The download's token source is released on failure too.
+            var source = (DisposableCancellationTokenSource)typeof(Executer).GetField("cancellationTokenSource", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(stoppedExecuter);
+            Assert.True(source.IsDisposed);
         }
 
         [Fact]
@@ -140,6 +146,11 @@ namespace TorneTor.Tests
 
             var failed = Assert.ThrowsAny<Exception>(() => new CustomHttpClient("http://tornetor.invalid").Get(endpoint).GetAwaiter().GetResult());
             Assert.Equal("All request strategies failed.", failed.Message);
+
+            // A cancelled request ends at once, with no further strategies or retry rounds.
+            var started = DateTime.UtcNow;
+            Assert.ThrowsAny<OperationCanceledException>(() => new CustomHttpClient("").Download("http://127.0.0.1:8731/files/SolsaVikInstaller.exe", new CancellationToken(true)).GetAwaiter().GetResult());
+            Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(3));
         }
 
         [Fact]
@@ -152,6 +163,22 @@ namespace TorneTor.Tests
             (bool active, Exception err) = new Activation().Start("a \"quoted\" token\\").Result;
             Assert.False(active);
             Assert.Equal("Activation refused for token [a \"quoted\" token\\]: the licence server stand-in accepts no token\n", err.Message);
+
+            // A daemon that writes more than a pipe holds and exits cleanly without the success
+            // text: the run ends, and the pipeline does not count it as activated.
+            File.WriteAllText("cs/flood.sh", "#!/bin/sh\nhead -c 300000 /dev/zero | tr '\\000' x\n");
+            Process.Start("chmod", "+x cs/flood.sh").WaitForExit();
+            typeof(Activation).GetField("DaemonBin", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Path.GetFullPath("cs/flood.sh"));
+            var executer = new Executer(ExecutionMode.Console);
+            executer.OnPhaseUpdate += phase => { };
+            var activation = Task.Run(() => (Task<bool>)typeof(Executer).GetMethod("BeginActivation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(executer, null));
+            Assert.True(activation.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(activation.Result);
+        }
+
+        class BlockedContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) { }
         }
 
         [Fact]
@@ -166,6 +193,16 @@ namespace TorneTor.Tests
             Assert.Contains("\"message\": \"Unable to run phase\"", sent);
             Assert.Contains("\"type\": \"InvalidOperationException\", \"value\": \"broken phase\"", sent);
             Assert.Contains("LOG: breadcrumb before report", sent);
+
+            // From a thread whose context runs nothing while it waits, as a UI thread does.
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+                new SentryClient().CaptureSync("Reported from a blocked context");
+            });
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+            Assert.Contains("Reported from a blocked context", File.ReadAllText(events));
         }
 
         [Fact]
