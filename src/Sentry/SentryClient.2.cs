@@ -60,10 +60,9 @@ namespace TorneTor.Sentry
         private void Setup()
         {
             Types.SettingsJSON settings = new AppSettings().getCurrentSettings();
-            string dsnKey = settings.SentryDsn;
-            // Computed before the DSN check, so ApiBaseUrl must be non-null even when reporting is
-            // disabled, or Regex.Match throws here.
-            string envFromApiBaseUrl = ExtractEnvFromUrl(settings.ApiBaseUrl);
+            string dsnKey = settings?.SentryDsn;
+            // Computed before the DSN check; missing settings or ApiBaseUrl keep the current value.
+            string envFromApiBaseUrl = ExtractEnvFromUrl(settings?.ApiBaseUrl);
 
             if (String.IsNullOrWhiteSpace(dsnKey))
             {
@@ -82,7 +81,7 @@ namespace TorneTor.Sentry
             // Lazy match takes the shortest text between "cs-" and "-dapi", so "cs-qa-dapi" gives
             // "qa".
             string IntegrationTestingApiBaseRegex = "cs-(.*?)-dapi";
-            Match match = Regex.Match(url, IntegrationTestingApiBaseRegex);
+            Match match = Regex.Match(url ?? string.Empty, IntegrationTestingApiBaseRegex);
             if (match.Success)
             {
                 return match.Groups[1].Value;
@@ -105,15 +104,20 @@ namespace TorneTor.Sentry
         {
             if (this.api != null)
             {
-                SentryError error = new SentryError(user, sentryEnvironment, message, breadcrumbs, err);
+                SentryError error;
+                lock (breadcrumbs)
+                {
+                    // A copy, so crumbs added while the report is sent do not change it.
+                    error = new SentryError(user, sentryEnvironment, message, breadcrumbs.ToList(), err);
+                }
                 await this.api.Capture(error);
             }
         }
         public void CaptureSync(string message, Exception err = null)
         {
             // Blocks the calling thread until the report is sent, including all HTTP retries and
-            // their delays.
-            Capture(message, err).Wait();
+            // their delays. Capture runs on the pool, so its continuations never need this thread.
+            Task.Run(() => Capture(message, err)).Wait();
         }
 
         public void CaptureAsync(string message, Exception err = null)
@@ -129,7 +133,10 @@ namespace TorneTor.Sentry
         public static void AddBreadcrumb(SentryBreadcrumbLevel level, string title)
         {
             var crumb = new SentryBreadcrumb(level, title);
-            breadcrumbs.Add(crumb);
+            lock (breadcrumbs)
+            {
+                breadcrumbs.Add(crumb);
+            }
         }
     }
 
@@ -158,8 +165,7 @@ namespace TorneTor.Sentry
                             "yyyy-MM-ddTHH:mm:ssZ",
                             System.Globalization.CultureInfo.InvariantCulture
                             );
-            // Holds the shared list itself, so crumbs added before serialisation also appear in
-            // this report.
+            // The client passes a copy of its shared list, taken when the report is made.
             Breadcrumbs = breadcrumbs;
             if (errorCulprit is Exception) {
                 exception = errorCulprit as Exception;
@@ -199,11 +205,10 @@ namespace TorneTor.Sentry
             {
                 return null;
             }
-            // Type comes from the innermost exception while the message comes from the outer one,
-            // so the two may describe different exceptions.
+            // Type and message both come from the innermost exception.
             return new {
                 type = this.exception.GetBaseException().GetType().Name,
-                value = this.exception.Message
+                value = this.exception.GetBaseException().Message
             };
         }
 

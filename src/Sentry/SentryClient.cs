@@ -29,8 +29,8 @@ namespace TorneTor.Sentry
         private void Setup()
         {
             SettingsJSON settings = new AppSettings().getCurrentSettings();
-            string sentryDsn = settings.SentryDsn;
-            string environment = ExtractEnvFromUrl(settings.ApiBaseUrl);
+            string sentryDsn = settings?.SentryDsn;
+            string environment = ExtractEnvFromUrl(settings?.ApiBaseUrl);
 
             if (string.IsNullOrWhiteSpace(sentryDsn))
             {
@@ -45,7 +45,7 @@ namespace TorneTor.Sentry
         private string ExtractEnvFromUrl(string url)
         {
             string pattern = "cs-(.*?)-dapi";
-            Match match = Regex.Match(url, pattern);
+            Match match = Regex.Match(url ?? string.Empty, pattern);
 
             if (match.Success)
             {
@@ -68,14 +68,21 @@ namespace TorneTor.Sentry
         {
             if (this.api != null)
             {
-                SentryError sentryError = new SentryError(user, sentryEnvironment, message, breadcrumbs, err);
+                SentryError sentryError;
+                lock (breadcrumbs)
+                {
+                    // A copy, so crumbs added while the report is sent do not change it.
+                    sentryError = new SentryError(user, sentryEnvironment, message, new List<SentryBreadcrumb>(breadcrumbs), err);
+                }
                 await this.api.Capture(sentryError);
             }
         }
 
         public void CaptureSync(string message, Exception err = null)
         {
-            this.Capture(message, err).Wait();
+            // Runs on the pool, so waiting here does not block a continuation that needs this
+            // thread's context, such as the UI thread's.
+            Task.Run(() => this.Capture(message, err)).Wait();
         }
 
         public void CaptureAsync(string message, Exception err = null)
@@ -89,7 +96,10 @@ namespace TorneTor.Sentry
         public static void AddBreadcrumb(SentryBreadcrumbLevel level, string title)
         {
             SentryBreadcrumb breadcrumb = new SentryBreadcrumb(level, title);
-            breadcrumbs.Add(breadcrumb);
+            lock (breadcrumbs)
+            {
+                breadcrumbs.Add(breadcrumb);
+            }
         }
     }
 }

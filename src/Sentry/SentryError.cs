@@ -94,12 +94,11 @@ namespace TorneTor.Sentry
                 return null;
             }
 
-            // The type name comes from the innermost exception, while the value is the outer
-            // exception's message. A wrapped error therefore reports the inner type with the
-            // wrapper's text.
+            // The type name and the value both come from the innermost exception, so a wrapped
+            // error reports its cause.
             return new {
                 type = exception.GetBaseException().GetType().Name,
-                value = exception.Message
+                value = exception.GetBaseException().Message
             };
         }
         
