@@ -110,9 +110,11 @@ namespace TorneTor.http
             // path.
             if (downloader.Status == DownloadStatus.Failed)
             {
+                downloader.Dispose();
                 throw new Exception("Unable to use default downloader");
             }
 
+            downloader.Dispose();
             return true;
         }
 
@@ -159,6 +161,7 @@ namespace TorneTor.http
                     continue;
                 }
 
+                downloader.Dispose();
                 return true;
             }
 

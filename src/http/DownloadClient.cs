@@ -14,39 +14,43 @@ namespace TorneTor.http
         public async Task Download(string downloadURL, string outputName, CancellationToken cancelToken)
         {
             // Create FileStream
-            FileStream file = new FileStream(outputName, FileMode.Create);
-
-            // Get http response for a downloadURL
-            HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(downloadURL);        
-            WebResponse response = await request.GetResponseAsync();
-
-            // Calculate Content Length from File size in bytes
-            long contentLength = response.ContentLength;
-
-            // Create downloadStrema from response
-            Stream downloadStream = response.GetResponseStream();
-
-            // Create a final download byte array
-            int arrayCapacity = 4096;
-            byte[] downloadBuffer = new byte[arrayCapacity];
-            long totalBytesRead = 0;
-
-            int bytesRead;
-            while ((bytesRead = await downloadStream.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) > 0)
+            using (FileStream file = new FileStream(outputName, FileMode.Create))
             {
-                totalBytesRead += bytesRead;
-                OnProgressChange?.Invoke((double)totalBytesRead / contentLength * 100);
-
-                await file.WriteAsync(downloadBuffer, 0, bytesRead);
-                if (cancelToken.IsCancellationRequested)
+                // Get http response for a downloadURL
+                HttpWebRequest request = (HttpWebRequest)HttpWebRequest.Create(downloadURL);        
+                using (WebResponse response = await request.GetResponseAsync())
                 {
-                    throw new OperationCanceledException();
-                }
-            }
-            ;            
+                    // Calculate Content Length from File size in bytes
+                    long contentLength = response.ContentLength;
 
-            // Close download file
-            file.Close();
+                    // Create downloadStrema from response
+                    using (Stream downloadStream = response.GetResponseStream())
+                    {
+                        // Create a final download byte array
+                        int arrayCapacity = 4096;
+                        byte[] downloadBuffer = new byte[arrayCapacity];
+                        long totalBytesRead = 0;
+
+                        int bytesRead;
+                        while ((bytesRead = await downloadStream.ReadAsync(downloadBuffer, 0, downloadBuffer.Length)) > 0)
+                        {
+                            totalBytesRead += bytesRead;
+                            // An unknown length (-1) gives no percentage, so 0 is reported.
+                            OnProgressChange?.Invoke(contentLength > 0 ? (double)totalBytesRead / contentLength * 100 : 0);
+
+                            await file.WriteAsync(downloadBuffer, 0, bytesRead);
+                            if (cancelToken.IsCancellationRequested)
+                            {
+                                throw new OperationCanceledException();
+                            }
+                        }
+                        ;
+                    }
+                }
+
+                // Close download file
+                file.Close();
+            }
         }
     }
 }

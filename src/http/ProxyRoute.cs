@@ -69,9 +69,8 @@ namespace TorneTor.http
                             var systemProxy = key.GetValue("ProxyServer");
                             if (systemProxy != null)
                             {
-                                // The value is taken as written; a per-protocol list such as
-                                // "http=a;https=b" is not split here.
-                                proxies.Add(systemProxy.ToString());
+                                // A per-protocol list such as "http=a;https=b" gives one entry each.
+                                proxies.AddRange(systemProxy.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
                             }
                         }
                     }
@@ -114,7 +113,7 @@ namespace TorneTor.http
                                         var userProxy = key.GetValue("ProxyServer");
                                         if (userProxy != null)
                                         {
-                                            proxies.Add(userProxy.ToString());
+                                            proxies.UnionWith(userProxy.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
                                         }
                                     }
                                 }

@@ -31,6 +31,8 @@ namespace TorneTor.http
                 }
                 catch (Exception error)
                 {
+                    // A cancelled request ends here rather than moving on.
+                    options.CancellationToken?.ThrowIfCancellationRequested();
                     Logger.Error("Strategy " + strategy.GetType().Name + " failed", error);
                 }
             }
@@ -59,12 +61,13 @@ namespace TorneTor.http
             {
                 try
                 {
-                    // Cancellation also lands in the catch, so a cancelled download is still
-                    // retried after the delay.
+                    // Cancellation also lands in the catch, where it ends the loop instead of
+                    // being retried.
                     return await base.Create(client, options, baseUrl, endpoint);
                 }
                 catch (Exception error)
                 {
+                    options.CancellationToken?.ThrowIfCancellationRequested();
                     Logger.Error($"Request failed, retrying in {_delay.TotalMilliseconds}ms", error);
                     await Task.Delay(_delay);
                 }

@@ -31,6 +31,8 @@ namespace TorneTor.http
                 }
                 catch (Exception ex)
                 {
+                    // A cancelled request ends here rather than moving on.
+                    options.CancellationToken?.ThrowIfCancellationRequested();
                     Logger.Error($"Strategy {strategy.GetType().Name} failed", ex);
                 }
             }
@@ -65,6 +67,7 @@ namespace TorneTor.http
                 }
                 catch (Exception err)
                 {
+                    options.CancellationToken?.ThrowIfCancellationRequested();
                     Logger.Error($"Request failed, retrying in {_delay.TotalMilliseconds}ms", err);
                     await Task.Delay(_delay);
                 }

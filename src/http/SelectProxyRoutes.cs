@@ -86,9 +86,8 @@ namespace TorneTor.http
                             object value = key.GetValue("ProxyServer");
                             if (value != null)
                             {
-                                // The raw ProxyServer text is added unchanged, without splitting
-                                // on any separator.
-                                proxies.Add(value.ToString());
+                                // A per-protocol list such as "http=a;https=b" gives one entry each.
+                                proxies.AddRange(value.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
                             }
                         }
                     }
@@ -130,7 +129,7 @@ namespace TorneTor.http
                                         object value = userProxyKey.GetValue("ProxyServer");
                                         if (value != null)
                                         {
-                                            proxies.Add(value.ToString());
+                                            proxies.UnionWith(value.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
                                         }
                                     }
                                 }

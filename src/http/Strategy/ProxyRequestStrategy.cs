@@ -13,11 +13,11 @@ namespace TorneTor.http.Strategy
     /// </summary>
     public class ProxyRequestStrategy : IRequestStrategy
     {
-        private readonly List<ProxyRoute> _proxyUrls;
+        private readonly List<ProxyRoute> _proxyUrls = new List<ProxyRoute>();
 
         /// <summary>
-        /// If fetching routes throws, the error is logged and _proxyUrls stays null, so SendRequest
-        /// would then fail on the foreach.
+        /// If fetching routes throws, the error is logged and _proxyUrls stays empty, so SendRequest
+        /// then fails with its own exception.
         /// </summary>
         public ProxyRequestStrategy()
         {
@@ -52,29 +52,30 @@ namespace TorneTor.http.Strategy
                     };
 
                     // Each attempt gets its own client so the handler can carry that route's
-                    // proxy.
-                    using (var proxyClient = new HttpClient(httpClientHandler))
+                    // proxy. It is not disposed here: that would close the connection that a
+                    // response read by headers only still streams its body from.
+                    var proxyClient = new HttpClient(httpClientHandler);
+                    var request = new HttpRequestMessage()
                     {
-                        var request = new HttpRequestMessage()
-                        {
-                            Method = new HttpMethod(options.Method.ToString()),
-                            RequestUri = new Uri(baseUrl + endpoint)
-                        };
+                        Method = new HttpMethod(options.Method.ToString()),
+                        RequestUri = new Uri(baseUrl + endpoint)
+                    };
 
-                        if (options.PostData != null) request.Content = options.PostData;
+                    if (options.PostData != null) request.Content = options.PostData;
 
-                        options.Headers?.ToList().ForEach(header =>
-                        {
-                            request.Headers.Add(header.Key, header.Value);
-                        });
-                        return await proxyClient.SendAsync(
-                            request,
-                            options.CompletionOption ?? HttpCompletionOption.ResponseContentRead,
-                            options.CancellationToken ?? System.Threading.CancellationToken.None);
-                    }
+                    options.Headers?.ToList().ForEach(header =>
+                    {
+                        request.Headers.Add(header.Key, header.Value);
+                    });
+                    return await proxyClient.SendAsync(
+                        request,
+                        options.CompletionOption ?? HttpCompletionOption.ResponseContentRead,
+                        options.CancellationToken ?? System.Threading.CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
+                    // A cancelled request ends here rather than trying the next proxy.
+                    options.CancellationToken?.ThrowIfCancellationRequested();
                     Logger.Error($"Proxy {proxy.Address} failed", ex);
                 }
             }
