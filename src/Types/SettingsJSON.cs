@@ -1,5 +1,8 @@
 namespace TorneTor.Types
 {
+    /// <summary>
+    /// Settings read by the Sentry client at startup; a blank SentryDsn disables error reporting.
+    /// </summary>
     class SettingsJSON
     {
         public string ApiBaseUrl { get; set; }
