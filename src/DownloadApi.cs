@@ -169,7 +169,7 @@ namespace TorneTor
 
         /**
          * Downloads the installer from the given downloadURL
-         * and returns the byte array of the entire content
+         * into the file at GetDownloadedInstaller()
          */
         public async Task<DownloadFileResponse> DownloadInstaller(string downloadURL, CancellationToken cancelToken)
         {

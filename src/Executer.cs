@@ -53,7 +53,7 @@ namespace TorneTor
 
                 // Reports the Downloading phase once, on the first progress event. Start resets
                 // the flag for each run.
-                if (isDownloading == false)
+                if (!isDownloading)
                 {
                     // After the first emission, set true
                     isDownloading = true;
@@ -252,7 +252,7 @@ namespace TorneTor
 
             string pathToDownloadedInstaller = api.GetDownloadedInstaller();
             // Console mode installs silently. Window mode lets the installer show its own UI.
-            bool installSilently = executionMode == ExecutionMode.Console ? true : false;
+            bool installSilently = executionMode == ExecutionMode.Console;
 
             (bool isInstalled, Exception installError) = await installer.InstallCAP(
               pathToDownloadedInstaller,
@@ -282,7 +282,7 @@ namespace TorneTor
         {
             OnPhaseUpdate.Invoke(ExecutePhase.Verifying);
 
-            // Run forked__task and return result
+            // Run the hashing task and return its result
             return await Task.Run(() =>
             {
                 // A missing checksum fails verification rather than skipping it.

@@ -61,7 +61,7 @@ namespace TorneTor
 
         public static void Debug(object message)
         {
-            FieldInfo[] fields = (message.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance));
+            FieldInfo[] fields = message.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance);
 
             if (fields.Length == 0)
             {

@@ -94,9 +94,6 @@ namespace TorneTor
             }
         }
 
-        /**
-         * // Non-async function to wait for the Task to complete on exit
-         */
         private static void CloseCLI(ConsoleManager consoleMgr)
         {
             // Gives the user two seconds to read the output before the console is detached and the

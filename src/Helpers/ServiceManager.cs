@@ -57,7 +57,7 @@ namespace TorneTor.Helpers
 
                     // Cancelling the token while delayed throws TaskCanceledException rather than
                     // returning false.
-                    await Task.Delay(1000, token);
+                    await Task.Delay(serviceCheckInterval, token);
 
                     // Checked after the delay, so a fresh instance runs eleven checks before
                     // giving up.

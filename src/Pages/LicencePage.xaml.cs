@@ -49,7 +49,7 @@ namespace TorneTor.Pages
 
         private void LicenceTextBoxOnScroll(object sender, ScrollChangedEventArgs e)
         {
-            if (LicenceHasBeenAgreed == true)
+            if (LicenceHasBeenAgreed)
             {
                 return;
             }

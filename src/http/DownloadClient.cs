@@ -44,7 +44,6 @@ namespace TorneTor.http
                                 throw new OperationCanceledException();
                             }
                         }
-                        ;
                     }
                 }
 
