@@ -69,8 +69,7 @@ namespace TorneTor.http
                             var systemProxy = key.GetValue("ProxyServer");
                             if (systemProxy != null)
                             {
-                                // A per-protocol list such as "http=a;https=b" gives one entry each.
-                                proxies.AddRange(systemProxy.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
+                                proxies.AddRange(SplitProxyServer(systemProxy));
                             }
                         }
                     }
@@ -113,7 +112,7 @@ namespace TorneTor.http
                                         var userProxy = key.GetValue("ProxyServer");
                                         if (userProxy != null)
                                         {
-                                            proxies.UnionWith(userProxy.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1)));
+                                            proxies.UnionWith(SplitProxyServer(userProxy));
                                         }
                                     }
                                 }
@@ -128,6 +127,13 @@ namespace TorneTor.http
             }
 
             return new List<string>(proxies);
+        }
+        /// <summary>
+        /// A per-protocol ProxyServer list such as "http=a;https=b" gives one entry each.
+        /// </summary>
+        private static IEnumerable<string> SplitProxyServer(object proxyServer)
+        {
+            return proxyServer.ToString().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(entry => entry.Substring(entry.IndexOf('=') + 1));
         }
         private void AddProxyIfExists(List<string> proxies, String envVarLower, String envVarUpper)
         {
